@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -38,6 +39,22 @@ namespace PrimAlign.Tests
             return output.ToString();
         }
 
+        /* Runs as on a machine whose locale writes decimals with a comma */
+
+        void InCommaLocale(Action run)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                run();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         HashSet<string> Pairs()
         {
             return File.ReadAllLines(Path.Combine(dir, "out.txt")).Select(n => n.Split('\t')).Select(n => n[0] + "-" + n[1]).ToHashSet();
@@ -48,12 +65,18 @@ namespace PrimAlign.Tests
         {
             Assert.Contains("Delta: ", Run(Net1, Net2, Sim));
             Assert.Equal(new HashSet<string> { "a-w", "b-x", "c-y", "d-z" }, Pairs());
+
+            InCommaLocale(() => Run(Net1, Net2, Sim));
+            Assert.Equal(new HashSet<string> { "a-w", "b-x", "c-y", "d-z" }, Pairs());
         }
 
         [Fact]
         public void ThresholdArgumentReplacesDefault()
         {
             Run(Net1, Net2, Sim, "2");
+            Assert.Equal(new HashSet<string> { "b-x", "c-y" }, Pairs());
+
+            InCommaLocale(() => Run(Net1, Net2, Sim, "2.5"));
             Assert.Equal(new HashSet<string> { "b-x", "c-y" }, Pairs());
         }
 
@@ -62,6 +85,9 @@ namespace PrimAlign.Tests
         {
             Run("a\tb\t5\nb\tc\nc\td\n", "w\tx\t5\nx\ty\ny\tz\n", Sim, "2");
             Assert.Equal(new HashSet<string> { "a-w", "b-x" }, Pairs());
+
+            InCommaLocale(() => Run("a\tb\t0.5\nb\tc\nc\td\n", "w\tx\t0.5\nx\ty\ny\tz\n", Sim, "2.5"));
+            Assert.Equal(new HashSet<string> { "c-y" }, Pairs());
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 using MathNet.Numerics.LinearAlgebra;
 
 namespace PrimAlign
@@ -15,9 +16,9 @@ namespace PrimAlign
 
                 /* Read edgefiles */
 
-                var net1 = File.ReadAllLines(args[0]).Select(n => n.Split('\t')).Select(n => new { A = n[0], B = n[1], C = n.Length > 2 ? double.Parse(n[2]) : 1 }).ToList();
-                var net2 = File.ReadAllLines(args[1]).Select(n => n.Split('\t')).Select(n => new { A = n[0], B = n[1], C = n.Length > 2 ? double.Parse(n[2]) : 1 }).ToList();
-                var net0 = File.ReadAllLines(args[2]).Select(n => n.Split('\t')).Select(n => new { A = n[0], B = n[1], C = double.Parse(n[2]) }).ToList();
+                var net1 = File.ReadAllLines(args[0]).Select(n => n.Split('\t')).Select(n => new { A = n[0], B = n[1], C = n.Length > 2 ? double.Parse(n[2], CultureInfo.InvariantCulture) : 1 }).ToList();
+                var net2 = File.ReadAllLines(args[1]).Select(n => n.Split('\t')).Select(n => new { A = n[0], B = n[1], C = n.Length > 2 ? double.Parse(n[2], CultureInfo.InvariantCulture) : 1 }).ToList();
+                var net0 = File.ReadAllLines(args[2]).Select(n => n.Split('\t')).Select(n => new { A = n[0], B = n[1], C = double.Parse(n[2], CultureInfo.InvariantCulture) }).ToList();
 
 
                 var proteins1 = net1.Select(n => n.A).Concat(net1.Select(n => n.B)).Concat(net0.Select(n => n.A)).Distinct().ToList();
@@ -75,7 +76,7 @@ namespace PrimAlign
                     * p0.ColumnCount;
 
                 var Rn = from n in R.EnumerateIndexed()
-                         where n.Item3 >= (args.Length == 4 ? 0.75 : double.Parse(args[4]))
+                         where n.Item3 >= (args.Length == 4 ? 0.75 : double.Parse(args[4], CultureInfo.InvariantCulture))
                          select string.Format("{0}\t{1}\t{2}", proteins1[n.Item1], proteins2[n.Item2], n.Item3);
 
                 File.WriteAllLines(args[3], Rn);
