@@ -62,8 +62,8 @@ namespace PrimAlign
                 Matrix<double> E = Matrix<double>.Build.Sparse(1, AC.RowCount, 1);
                 Matrix<double> Q = Matrix<double>.Build.SparseOfColumnArrays(new[] { AC.RowSums().Select(n => n == 0 ? 1.0 : 0.0).ToArray() });
                 Matrix<double> p0 = Matrix<double>.Build.Sparse(1, AC.RowCount, 1.0 / AC.RowCount);
-                double delta = 1; double l = 0;
-                while (delta >= 0.00001 && (++l) <= 200)
+                double delta = 1; int iteration = 0;
+                while (delta >= 0.00001 && (++iteration) <= 200)
                 {
                     Matrix<double> x = p0.Clone();
                     Matrix<double> g = P * p0 * AC + (P * p0 * Q + 1 - P) * E / AC.RowCount;
